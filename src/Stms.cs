@@ -87,6 +87,8 @@ namespace StmParser
 
         public StmBlockRef target_func { get; set; }
 
+        byte Kind => (byte)(this is ICallOper ? 1 : 0); // the index in names
+
         static OperStmBase Create(int kind, object name)
         {
             if (kind == 0)
@@ -118,7 +120,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             bw.Write((byte)1);
-            bw.Write((byte)(this is ICallOper ? 1 : 0));
+            bw.Write(Kind);
             target_func.Save(bw);
         }
 
@@ -144,7 +146,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            return names[this is ICallOper ? 1 : 0] + " " + target_func;
+            return names[Kind] + " " + target_func;
         }
     }
 
