@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text;
 
 using ExecutingContext = StmParser.StmBase.ExecutingContext;
 
@@ -66,6 +67,16 @@ namespace ExprParser
             root = ParseSum();
             if (Peek() != '\0')
                 throw Bad();
+        }
+
+        /// <summary>
+        /// The text with the comments on how its variables are read
+        /// </summary>
+        public override string ToString()
+        {
+            var res = new StringBuilder(text);
+            StmParser.StmBase.AddVarTypesComments(res, this);
+            return res.ToString();
         }
 
         public void ResetCalc()

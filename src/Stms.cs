@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 using System.Linq;
 using System.Collections.Generic;
 using System.IO;
@@ -72,9 +71,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            var res = new StringBuilder(name + "=" + e.text);
-            AddVarTypesComments(res, e);
-            return res.ToString();
+            return name + "=" + e;
         }
     }
 
@@ -279,9 +276,7 @@ namespace StmParser
 
         public override string ToString()
         {
-            var res = new StringBuilder(name.e.text);
-            StmBase.AddVarTypesComments(res, name.e);
-            return res.ToString();
+            return name.e.ToString();
         }
     }
 
