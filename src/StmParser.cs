@@ -424,15 +424,15 @@ namespace StmParser
                     break;
             }
 
-            // A return or jump is added unless the last statement is a context jump that is not
-            // also a call. For example, a block ending in a plain expression prints "Return
-            // [Const]" when next is null.
+            // A return or jump to the last printed block's next is added unless the last statement
+            // is a context jump that is not also a call. For example, a block ending in a plain
+            // expression prints "Return [Const]" when that next is null.
             if (last_st is ICallOper || !(last_st is IContextJumpOper))
             {
-                if (next == null)
+                if (cur == null)
                     sb.Append("Return [Const]");
                 else
-                    sb.Append(string.Concat("Jump \"", Script.GetRelativePath(scr.main_path, next.fname + next.lbl), "\" [Const]"));
+                    sb.Append(string.Concat("Jump \"", Script.GetRelativePath(scr.main_path, cur.fname + cur.lbl), "\" [Const]"));
                 sb.Append("\n");
             }
 

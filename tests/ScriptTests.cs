@@ -52,6 +52,9 @@ public class ScriptTests
         Assert.Equal("y=x*3+1 NumChecks={x} Nums={x}\nJump \"main.txt#start\" [Const]\n", Bl(scr, "#sub").ToString());
         Assert.StartsWith("!StartPos [Const]\nn=0\n", Bl(scr, "#start").ToString());
         Assert.EndsWith("(n-1)/4 NumChecks={n} Nums={n}\nReturn [Const]\n", Bl(scr, "#l3").ToString());
+        var sub = Bl(scr, "#sub");
+        sub.next = new StmBlock(scr) { next = sub.next };
+        Assert.Equal("y=x*3+1 NumChecks={x} Nums={x}\nJump \"main.txt#start\" [Const]\n", sub.ToString());
     }
 
     [Fact]
