@@ -354,12 +354,14 @@ namespace StmParser
             Seal();
         }
 
-        public IEnumerable<StmBlockRef> GetAllFRefs()
+        public IEnumerable<StmBlockRef> GetAllFRefs(HashSet<StmBlock> seen = null)
         {
             // References from the next chain come first and this block's own statements follow.
-            // The recursion follows labeled next blocks too.
-            if (next != null)
-                foreach (var r in next.GetAllFRefs())
+            // The recursion follows labeled next blocks too, each block once, so a cycle of next
+            // links ends.
+            seen = seen ?? new HashSet<StmBlock> { this };
+            if (next != null && seen.Add(next))
+                foreach (var r in next.GetAllFRefs(seen))
                     yield return r;
 
             foreach (var s in stms)

@@ -67,6 +67,8 @@ public class ScriptTests
         Assert.Equal("lib.txt", Path.GetFileName(refs[1].GetBlock(scr).fname));
         Assert.IsType<DynamicStmBlockRef>(refs[2]);
         Assert.Equal(3, Bl(scr, "#start").EnumrNextStms().Count());
+        Bl(scr, "#l3").next = Bl(scr, "#loop");
+        Assert.Equal(3, Bl(scr, "#loop").GetAllFRefs().Count());
     }
 
     [Fact]
