@@ -339,9 +339,9 @@ namespace StmParser
                 if (bl_pos == -2)
                 {
                     next = new StmBlock(scr);
-                    next.Load(br, bls);
                     // An inline block has no file name of its own, so it takes this block's fname.
                     next.fname = fname;
+                    next.Load(br, bls);
                 }
                 else
                     if (bl_pos < 0 || bl_pos >= bls.Length)
