@@ -81,9 +81,7 @@ namespace StmParser
 
         public IEnumerable<OptExprWrapper> FindVarUsages(string vn)
         {
-            // The name is copied into a local so the lazy Where filter captures that local.
-            var tvn = vn;
-            return GetAllExprs().Where(e => e.n_vars_names.Contains(tvn));
+            return GetAllExprs().Where(e => e.n_vars_names.Contains(vn));
         }
         
         public virtual bool DoesRewriteVar(string vn)
@@ -396,15 +394,11 @@ namespace StmParser
 
         public string GetBodyString()
         {
-            string res = "";
-            res = (StartPos ? "!StartPos [Const]\n" : "") + stms.JoinIntoString("\n");
-            return res;
+            return (StartPos ? "!StartPos [Const]\n" : "") + stms.JoinIntoString("\n");
         }
 
         public override string ToString()
         {
-            var res = "";
-
             var sb = new StringBuilder();
             StmBase last_st = null;
             StmBlock cur = this;
@@ -438,8 +432,7 @@ namespace StmParser
                 sb.Append("\n");
             }
 
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
 
         public void SaveId(System.IO.BinaryWriter bw)
