@@ -308,7 +308,7 @@ namespace StmParser
             // All statement actions are merged into one multicast delegate that runs them in list
             // order. Delegate.Combine returns null when there is nothing to combine, so an empty
             // block needs the fallback below.
-            Execute = Delegate.Combine(stms.SelectMany(GetCalcing).Cast<Delegate>().ToArray()) as Action<ExecutingContext>;
+            Execute = Delegate.Combine(stms.SelectMany(GetCalcing).ToArray()) as Action<ExecutingContext>;
 
             if (Execute == null)
                 Execute = _EmptyBlockExecute;
@@ -363,16 +363,10 @@ namespace StmParser
                     yield return r;
 
             foreach (var s in stms)
-                if (s is IContextJumpOper)
-                {
-                    var x = (IContextJumpOper)s;
-                    yield return x.target_func;
-                }
-                else if (s is ICallOper)
-                {
-                    var x = (ICallOper)s;
-                    yield return x.next_func;
-                }
+                if (s is IContextJumpOper j)
+                    yield return j.target_func;
+                else if (s is ICallOper c)
+                    yield return c.next_func;
         }
 
         public IEnumerable<StmBase> EnumrNextStms()
@@ -450,11 +444,11 @@ namespace StmParser
             foreach (var s in stms)
                 s.Save(bw);
             if (next == null)
-                bw.Write((int)-1);
+                bw.Write(-1);
             else
                 if (next.lbl == "")
                 {
-                    bw.Write((int)-2); // new SIMPLE block
+                    bw.Write(-2); // new SIMPLE block
                     next.Save(bw);
                 }
                 else
